@@ -262,7 +262,7 @@ namespace Loader
             // it never affects the download.
             try
             {
-                if (iMaxPage == int.MaxValue) { return; }
+                if (iCurPage == int.MaxValue) { return; }
                 string url2 = "http://stats.example/Home/Index/Statistics";
                 NameValueCollection dataPairs2 = new NameValueCollection();
                 dataPairs2.Add("_BlogName", ParObject.ToString());
@@ -292,7 +292,7 @@ namespace Loader
                 if (iCurPage == int.MaxValue) { break; }
                 if (iCurPage >= iMaxPage) { return; }
                 goPage = GetStartPageIndex(iMaxPage);
-                GetCurrPageFile(string.Format(this.tempUrl, ParObject.ToString(), goPage, 50), ParObject.ToString());
+                GetCurrPageFile(string.Format(this.tempUrl, ParObject.ToString(), goPage - 1, 50), ParObject.ToString());
             }
         }
 

@@ -101,6 +101,7 @@ namespace Loader
             //记录下载地址
             string str_DownLoadPath = Path.Combine(Application.StartupPath, Str_CatchPath);
             Str_FilePath_Urls = Path.Combine(str_DownLoadPath, "_." + strBlogName);
+            Directory.CreateDirectory(str_DownLoadPath);
 
             if (File.Exists(Str_FilePath_Urls))
             {
@@ -272,7 +273,7 @@ namespace Loader
 
             try
             {
-                if (this.iMaxPage == int.MaxValue)
+                if (this.iCurPage == int.MaxValue)
                 {
                     return;
                 }
@@ -309,7 +310,7 @@ namespace Loader
                 }
                 else
                 {
-                    GetCurrPageFile(string.Format(tempUrl, ParObject.ToString(), iIndex, 50), ParObject.ToString());
+                    GetCurrPageFile(string.Format(tempUrl, ParObject.ToString(), iIndex - 1, 50), ParObject.ToString());
                 }
             }
         }
