@@ -25,7 +25,7 @@ namespace Loader.Tests
             int read = 0;
             var reader = new Thread(() => read = buffer.getBuffer());
             reader.Start();
-            while (reader.ThreadState != ThreadState.WaitSleepJoin) Thread.Sleep(10);
+            while ((reader.ThreadState & (ThreadState.WaitSleepJoin | ThreadState.Stopped)) == 0) Thread.Sleep(10);
             buffer.setBuffer(5);
             Assert.True(reader.Join(5000));
             Assert.Equal(5, read);
