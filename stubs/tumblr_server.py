@@ -6,7 +6,8 @@ so every URL the code names arrives here whole.
 Usage: python3 stubs/tumblr_server.py PORT DATA_DIR
 
 - http://<blog>.tumblr.com/api/read/json?start=S&num=N: DATA_DIR/<blog>/posts.json (a JSON list,
-  newest post first) answered as `var tumblr_api_read = {...};`; 404 for a blog with no folder.
+  newest post first) answered as `var tumblr_api_read = {...};`; 404 for a blog with no folder;
+  DATA_DIR/<blog>/S.html, where there is one, answers in its place, as an error page would.
 - http://stats.example/Home/Index/Statistics: prints the form fields it got, answers 200.
 - any other URL: the file DATA_DIR/<host>/<path>, else 404.
 """
@@ -36,12 +37,15 @@ class Handler(BaseHTTPRequestHandler):
     do_POST = do_GET
 
     def read_api(self, blog, query):
+        start = int(query.get("start", ["0"])[0])
+        page = os.path.join(DATA_DIR, blog, "%d.html" % start)
+        if os.path.isfile(page):
+            return self.send_file(page)
         path = os.path.join(DATA_DIR, blog, "posts.json")
         if not os.path.isfile(path):
             return self.answer(404, b"Not found")
         with open(path, encoding="utf-8") as f:
             posts = json.load(f)
-        start = int(query.get("start", ["0"])[0])
         num = min(int(query.get("num", ["20"])[0]), 50)
         feed = {"tumblelog": {"title": blog}, "posts-start": start,
                 "posts-total": len(posts), "posts": posts[start:start + num]}

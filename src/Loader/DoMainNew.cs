@@ -240,12 +240,19 @@ namespace Loader
                 Tumblr tumblr = null;
                 if (ConnToService.Send_Message(tempPostsApiUrlTmp, paras, out strResult, out strResultStatus))
                 {
-                    int iStart = strResult.IndexOf('{');
-                    int stop = strResult.LastIndexOf('}') - iStart + 1;
-                    string strJvalue = strResult.Substring(iStart, stop);
-                    string result = strJvalue.Replace("photo-url-", "photo_url_");
-                    string resultPost = result.Replace("posts-", "posts_");
-                    tumblr = JsonConvertHelp.Deserialize<Tumblr>(resultPost);
+                    // A reply that holds no feed, such as an error page, counts as no answer.
+                    try
+                    {
+                        int iStart = strResult.IndexOf('{');
+                        int stop = strResult.LastIndexOf('}') - iStart + 1;
+                        string strJvalue = strResult.Substring(iStart, stop);
+                        string result = strJvalue.Replace("photo-url-", "photo_url_");
+                        string resultPost = result.Replace("posts-", "posts_");
+                        tumblr = JsonConvertHelp.Deserialize<Tumblr>(resultPost);
+                    }
+                    catch
+                    {
+                    }
                 } 
 
                 if (tumblr != null)
@@ -493,15 +500,22 @@ namespace Loader
             string strFilePath_Url = string.Empty;
             if (ConnToService.Send_Message(url, paras, out strResult, out strResultStatus))
             {
-                int iStart = strResult.IndexOf('{');
-                int stop = strResult.LastIndexOf('}') - iStart + 1;
-                string strJvalue = strResult.Substring(iStart, stop);
-                string result1 = strJvalue.Replace("photo-url-", "photo_url_");
-                string result2 = result1.Replace("posts-", "posts_");
-                string result3 = result2.Replace("video-player-", "video_player_");
-                string result4 = result3.Replace("video-", "video_");
-                string result5 = result4.Replace("regular-", "regular_");
-                tumblr = JsonConvertHelp.Deserialize<Tumblr>(result5);
+                // A reply that holds no feed, such as an error page, counts as no answer.
+                try
+                {
+                    int iStart = strResult.IndexOf('{');
+                    int stop = strResult.LastIndexOf('}') - iStart + 1;
+                    string strJvalue = strResult.Substring(iStart, stop);
+                    string result1 = strJvalue.Replace("photo-url-", "photo_url_");
+                    string result2 = result1.Replace("posts-", "posts_");
+                    string result3 = result2.Replace("video-player-", "video_player_");
+                    string result4 = result3.Replace("video-", "video_");
+                    string result5 = result4.Replace("regular-", "regular_");
+                    tumblr = JsonConvertHelp.Deserialize<Tumblr>(result5);
+                }
+                catch
+                {
+                }
             }
 
             if (tumblr != null)
@@ -700,12 +714,21 @@ namespace Loader
                 //获取列表的数量 大于 0，表示开始进行统计
                 if (this.dicTotalFileUrl.Count <= 0)
                 {
+                    // With nothing collected and the URL thread gone, there will never be work, so the
+                    // finished marker is set here too.
+                    if (this.threadGetImageUrl.ThreadState == System.Threading.ThreadState.Stopped)
+                    {
+                        this.iCurPage = int.MaxValue;
+                    }
                     return false;
                 }
 
                 List<string> listTemp = new List<string>();
 
                 lock (this.oDicTotalFileUrl)
+                lock (this.oDicFailImage)
+                lock (this.oDicSavedImage)
+                lock (this.oDicHandleUrl)
                 {
                     //获取 所有 http连接
                     foreach (var item in this.dicTotalFileUrl.Keys)

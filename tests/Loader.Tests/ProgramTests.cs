@@ -78,20 +78,39 @@ namespace Loader.Tests
             }
         }
 
-        [Fact]
-        public void BlogThatCannotBeReadEndsAfterItsRetries()
+        // noblog is not found; closedblog answers its post count request with an error page.
+        [Theory]
+        [InlineData("noblog")]
+        [InlineData("closedblog")]
+        public void BlogThatCannotBeReadEndsAfterItsRetries(string blog)
         {
             string dir = LoaderRun.NewFolder("Loader.exe", "Newtonsoft.Json.dll");
             using (var standIn = new StandIn())
             {
                 int exitCode;
-                string output = LoaderRun.Loader(dir, "noblog 4", standIn.Port, out exitCode);
+                string output = LoaderRun.Loader(dir, blog + " 4", standIn.Port, out exitCode);
 
                 Assert.Equal(0, exitCode);
                 Assert.Contains("当前博客不能访问", output);
-                Assert.Equal(11, standIn.Requests.Count(r => r.Contains("noblog.tumblr.com/api/read/json")));
+                Assert.Equal(11, standIn.Requests.Count(r => r.Contains(blog + ".tumblr.com/api/read/json")));
                 Assert.DoesNotContain("_BlogName", standIn.Printed);
-                Assert.False(Directory.Exists(Path.Combine(dir, "Cache", "Tumblr", "noblog")));
+                Assert.False(Directory.Exists(Path.Combine(dir, "Cache", "Tumblr", blog)));
+            }
+        }
+
+        [Fact]
+        public void PageAnsweredWithAnErrorPageYieldsNoFiles()
+        {
+            string dir = LoaderRun.NewFolder("Loader.exe", "Newtonsoft.Json.dll");
+            using (var standIn = new StandIn())
+            {
+                int exitCode;
+                string output = LoaderRun.Loader(dir, "brokenblog 4", standIn.Port, out exitCode);
+
+                Assert.Equal(0, exitCode);
+                Assert.Contains("_BlogName=brokenblog _MaxPage=1", standIn.Printed);
+                Assert.EndsWith(">>>>>>OK<<<<<<<", output.Trim());
+                Assert.False(Directory.Exists(Path.Combine(dir, "Cache", "Tumblr", "brokenblog")));
             }
         }
 
