@@ -519,10 +519,10 @@ namespace Loader
                             for (int i = 0; i < ss.Groups.Count; i++)
                             {
                                 string s = ss.Groups[i].Value;
-                                // Single quotes are turned into double quotes so that both quoting
-                                // styles can be cut with the same rule. The +5 skips past the text
-                                // src=" to reach the address.
-                                string s2 = s.Replace("'", "\"");
+                                // The src attribute is first written as src="...", whatever its
+                                // case, spacing or quotes, so that every form can be cut with the
+                                // same rule. The +5 skips past the text src=" to reach the address.
+                                string s2 = Regex.Replace(s.Replace("'", "\""), "src\\s*=\\s*\"?([^\"\\s>]+)\"?", "src=\"$1\"", RegexOptions.IgnoreCase);
                                 string s3 = s2.Substring(s2.IndexOf("src=") + 5);
                                 string s4 = s3.Substring(0, s3.IndexOf("\""));
                                 string md5Key = Md5Helper.MD5(s4);

@@ -558,7 +558,8 @@ namespace Loader
                             for (var _index = 0; _index < matchResultCount; _index++)
                             {
                                 string strtmp1 = match.Groups[_index].Value;
-                                string strtmp2 = strtmp1.Replace("'", "\"");
+                                // The src attribute is first written as src="...", whatever its case, spacing or quotes.
+                                string strtmp2 = Regex.Replace(strtmp1.Replace("'", "\""), "src\\s*=\\s*\"?([^\"\\s>]+)\"?", "src=\"$1\"", RegexOptions.IgnoreCase);
                                 string strtmp3 = strtmp2.Substring(strtmp2.IndexOf("src=") + 5);
                                 string strtmp4 = strtmp3.Substring(0, strtmp3.IndexOf("\""));
 

@@ -16,6 +16,8 @@ namespace Loader.Tests
             new[] { "set_a_1280.jpg", "media.tumblr.com/set_a_1280.jpg" },
             new[] { "set_b_400.png", "media.tumblr.com/set_b_400.png" },
             new[] { "body_1.gif", "media.tumblr.com/body_1.gif" },
+            new[] { "body_2.gif", "media.tumblr.com/body_2.gif" },
+            new[] { "body_3.gif", "media.tumblr.com/body_3.gif" },
             new[] { "tumblr_clip1.mp4", "vt.tumblr.com/tumblr_clip1" },
         };
 
@@ -47,7 +49,7 @@ namespace Loader.Tests
                 AssertSavedFiles(dir);
                 string ngLog = File.ReadAllText(Directory.GetFiles(Path.Combine(dir, "Log", Blog), "NG_*.log").Single());
                 Assert.Contains(Md5Helper.MD5(Absent) + "==>", ngLog);
-                Assert.Equal(5, File.ReadAllLines(Directory.GetFiles(Path.Combine(dir, "Log", Blog), "OK_*.log").Single()).Count(l => l.StartsWith("http://")));
+                Assert.Equal(7, File.ReadAllLines(Directory.GetFiles(Path.Combine(dir, "Log", Blog), "OK_*.log").Single()).Count(l => l.StartsWith("http://")));
                 Assert.Contains("_BlogName=sampleblog _MaxPage=5", standIn.Printed);
                 Assert.True(File.Exists(Path.Combine(dir, "Cache", "_Temp", "_." + Blog)));
 
