@@ -314,6 +314,8 @@ namespace Loader
                 // The 500 ms pause at the top of every pass throttles each worker, including
                 // passes that end in continue.
                 Thread.Sleep(500);
+                bool isVideoSlot = false;
+                bool isHandle = false;
                 try
                 {
                     #region
@@ -341,20 +343,21 @@ namespace Loader
                             {
                                 // When five videos are already counted as running, this one is
                                 // skipped. It is not marked as in progress, so it stays pending
-                                // and can be picked again later.
+                                // and can be picked again later. Otherwise it takes a slot under
+                                // the same lock, which the finally block releases.
                                 if (_MultiDownloadCont >= 5) { isRun = true; }
+                                else { _MultiDownloadCont = _MultiDownloadCont + 1; isVideoSlot = true; }//视频常数++
                             }
                             //视频常数控制
                             if (isRun) { continue; }
-                            lock (_oMultiDownloadCont) { _MultiDownloadCont = _MultiDownloadCont + 1; }//视频常数++
                             LogManager.WriteMessage_MP4(downLoadFileInfo.url, ParObject.ToString());
                         }
                         // The id is marked as in progress so GetCurrSaveFileUrl will not hand it
                         // to another thread. If another thread already holds it, this pass gives
-                        // it up. The finally block clears the mark either way.
+                        // it up. The finally block clears the mark only when this pass set it.
                         lock (oDicHandleUrl)
                         {
-                            if (!dicHandleUrl.ContainsKey(id)) { dicHandleUrl.Add(id, fileType); }
+                            if (!dicHandleUrl.ContainsKey(id)) { dicHandleUrl.Add(id, fileType); isHandle = true; }
                             else { continue; }
                         }
 
@@ -388,12 +391,6 @@ namespace Loader
                                 }
                             }
                         }
-                        // This releases the video slot taken above, for both the success and the
-                        // failure path.
-                        if (fileType == ".mp4")
-                        {
-                            lock (_oMultiDownloadCont) { _MultiDownloadCont = _MultiDownloadCont - 1; }//视频常数--
-                        }
                         #endregion
 
                     }
@@ -421,11 +418,13 @@ namespace Loader
                 }
                 finally
                 {
-                    // This runs after every pass, including continue and exceptions, so an id is
-                    // never left marked as in progress.
+                    // This runs after every pass, including continue and exceptions, so a video
+                    // slot is never kept and an id is never left marked as in progress. Only the
+                    // pass that took the slot or set the mark gives it back.
+                    if (isVideoSlot) { lock (_oMultiDownloadCont) { _MultiDownloadCont = _MultiDownloadCont - 1; } }//视频常数--
                     lock (oDicHandleUrl)
                     {
-                        if (dicHandleUrl.ContainsKey(id)) { dicHandleUrl.Remove(id); }
+                        if (isHandle && dicHandleUrl.ContainsKey(id)) { dicHandleUrl.Remove(id); }
                     }
                 }
                 if (iCurPage == int.MaxValue) { break; }

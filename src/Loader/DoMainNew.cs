@@ -331,6 +331,7 @@ namespace Loader
             while (true)
             {
                 Thread.Sleep(500);
+                bool _isHandle = false;
                 try
                 {
                     if (!GetCurrSaveFileUrl(out _url_id, out curr_DownLoadFileInfo))
@@ -389,6 +390,7 @@ namespace Loader
                         if (!this.dicHandleUrl.ContainsKey(_url_id))
                         {
                             this.dicHandleUrl.Add(_url_id, _curr_FileType);
+                            _isHandle = true;
                         }
                         else
                         {
@@ -466,7 +468,7 @@ namespace Loader
                 {
                     lock (this.oDicHandleUrl)
                     {
-                        if (this.dicHandleUrl.ContainsKey(_url_id))
+                        if (_isHandle && this.dicHandleUrl.ContainsKey(_url_id))
                         {
                             this.dicHandleUrl.Remove(_url_id);
                         }
