@@ -323,7 +323,8 @@ namespace Loader
                     {
                         // True once this id has failed at least once before. The flag is passed to
                         // GetFileByURL on every retry.
-                        bool isTrueImage = dicTempFailImage.ContainsKey(id);
+                        bool isTrueImage;
+                        lock (oDicTempFailImage) { isTrueImage = dicTempFailImage.ContainsKey(id); }
                         //匹配文件
                         string fileType = downLoadFileInfo.fileType;
                         //文件存放路径
@@ -410,7 +411,7 @@ namespace Loader
                         if (!dicFailImage.ContainsKey(id))
                         {
                             dicFailImage.Add(id, downLoadFileInfo.url);
-                            if (dicSavedImage.ContainsKey(id)) { lock (oDicSavedImage) { dicSavedImage.Remove(id); } }
+                            lock (oDicSavedImage) { if (dicSavedImage.ContainsKey(id)) { dicSavedImage.Remove(id); } }
                         }
                     }
                     Thread.Sleep(100);
@@ -654,6 +655,9 @@ namespace Loader
                 {
                     List<string> list = new List<string>();
                     lock (oDicTotalFileUrl)
+                    lock (oDicFailImage)
+                    lock (oDicSavedImage)
+                    lock (oDicHandleUrl)
                     {
                         foreach (var k in dicTotalFileUrl.Keys)
                         {
@@ -675,8 +679,11 @@ namespace Loader
                             {
                                 si = list[i];
                                 id = si;
-                                url = dicTotalFileUrl[si].url;
-                                fileType = dicTotalFileUrl[si].fileType;
+                                lock (oDicTotalFileUrl)
+                                {
+                                    url = dicTotalFileUrl[si].url;
+                                    fileType = dicTotalFileUrl[si].fileType;
+                                }
                                 downLoadFileInfo.url = url;
                                 downLoadFileInfo.fileType = fileType;
                                 result = true;

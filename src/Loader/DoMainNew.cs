@@ -345,7 +345,11 @@ namespace Loader
                         continue;
                     };
 
-                    bool _isAgainDownFile = this.dicTempFailImage.ContainsKey(_url_id);
+                    bool _isAgainDownFile;
+                    lock (this.oDicTempFailImage)
+                    {
+                        _isAgainDownFile = this.dicTempFailImage.ContainsKey(_url_id);
+                    }
 
                     string _curr_FileType = curr_DownLoadFileInfo.fileType;
 
@@ -451,9 +455,9 @@ namespace Loader
                         if (!this.dicFailImage.ContainsKey(_url_id))
                         {
                             this.dicFailImage.Add(_url_id, curr_DownLoadFileInfo.url);
-                            if (this.dicSavedImage.ContainsKey(_url_id))
+                            lock (this.oDicSavedImage)
                             {
-                                lock (this.oDicSavedImage)
+                                if (this.dicSavedImage.ContainsKey(_url_id))
                                 {
                                     this.dicSavedImage.Remove(_url_id);
                                 }
@@ -756,8 +760,11 @@ namespace Loader
                     strKey = listTemp[iIndex];
 
                     id = strKey;
-                    _url_url = dicTotalFileUrl[strKey].url;
-                    _url_fileType = dicTotalFileUrl[strKey].fileType;
+                    lock (this.oDicTotalFileUrl)
+                    {
+                        _url_url = dicTotalFileUrl[strKey].url;
+                        _url_fileType = dicTotalFileUrl[strKey].fileType;
+                    }
 
                     downLoadFileInfo.url = _url_url;
                     downLoadFileInfo.fileType = _url_fileType;
