@@ -178,6 +178,10 @@ namespace Loader
         private int _MultiDownloadCont = 0;
         private object _oMultiDownloadCont = new object();
 
+        // One generator for all threads, taken under its own lock: generators made at the same
+        // moment share a seed and would hand every thread the same item.
+        private Random rd = new Random();
+
         /// <summary>
         /// The post count must be known before the URL thread starts, because ThreadGetFileUrl
         /// loops against iMaxPage. That is why the count thread is joined first.
@@ -667,9 +671,9 @@ namespace Loader
                             }
                         }
                     }
-                    Random rd = new Random();
                     // Random.Next(0) returns 0. The count check below covers the empty list.
-                    int i = rd.Next(list.Count);
+                    int i;
+                    lock (rd) { i = rd.Next(list.Count); }
                     string si = string.Empty;
                     if (list.Count != 0)
                     {

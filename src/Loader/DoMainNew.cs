@@ -48,6 +48,10 @@ namespace Loader
 
         private object _oMultiDownloadCont = new object();
 
+        // One generator for all threads, taken under its own lock: generators made at the same
+        // moment share a seed and would hand every thread the same item.
+        private Random someRandomItem = new Random();
+
 
         private Thread threadGetImageUrl;
 
@@ -751,8 +755,11 @@ namespace Loader
                 }
 
 
-                Random someRandomItem = new Random();
-                int iIndex = someRandomItem.Next(listTemp.Count);
+                int iIndex;
+                lock (this.someRandomItem)
+                {
+                    iIndex = someRandomItem.Next(listTemp.Count);
+                }
                 string strKey = string.Empty;
 
                 if (listTemp.Count != 0 && listTemp.Count > iIndex)
