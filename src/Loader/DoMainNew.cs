@@ -814,7 +814,7 @@ namespace Loader
                    System.Reflection.Assembly.GetExecutingAssembly());
             byte[] bytes = (byte[])rm.GetObject(dllName);
 
-            return System.Reflection.Assembly.Load(bytes);
+            return bytes == null ? null : System.Reflection.Assembly.Load(bytes);
         }
 
     }
