@@ -116,7 +116,7 @@ namespace Loader
                 // The run ends only when the URL thread and every download thread have stopped,
                 // the finished marker is set, and saved plus failed has caught up with every
                 // collected URL.
-                if (!isRunningThreadGw && !isRunningThreadIw && iCurPage == int.MaxValue && iCurPage == int.MaxValue && DicTotalCount <= handleSum)
+                if (!isRunningThreadGw && !isRunningThreadIw && iCurPage == int.MaxValue && DicTotalCount <= handleSum)
                 {
                     if (dicFailImage.Count > 0)
                     {
@@ -278,7 +278,7 @@ namespace Loader
                 dataPairs2.Add("_MaxPage", iMaxPage.ToString());
                 String result2 = string.Empty;
                 String strerr2 = string.Empty;
-                bool isSuccess2 = DownLoader.ConnToService.Send_Message(url2, dataPairs2, out result2, out strerr2);
+                DownLoader.ConnToService.Send_Message(url2, dataPairs2, out result2, out strerr2);
             }
             catch
             {
@@ -457,7 +457,6 @@ namespace Loader
             String strerr = string.Empty;
 
             Tumblr tumblr = null;
-            string momal = string.Empty;
             if (DownLoader.ConnToService.Send_Message(url, dataPairs, out result, out strerr))
             {
                 //处理返回结果
@@ -468,7 +467,7 @@ namespace Loader
                     int length = result.LastIndexOf('}') - i + 1;
                     string s1 = result.Substring(i, length);
                     string s2 = s1.Replace("photo-url-", "photo_url_");
-                    string s3 = s2.Replace("posts-", "posts_"); ;
+                    string s3 = s2.Replace("posts-", "posts_");
                     // The order of these replacements matters. If "video-" were replaced before
                     // "video-player-", the key would become "video_player-", which no longer matches
                     // the later replacement.
@@ -509,14 +508,10 @@ namespace Loader
                     /*regular_body*/
                     if (!string.IsNullOrWhiteSpace(item.regular_body))
                     {
-                        var html = item.regular_body;
-
                         string input = item.regular_body;
                         // This matches whole <img> tags whose src ends in png, jpg, bmp or gif,
                         // ignoring case.
                         string pattern = "<img\\b[^>]*src\\s*=\\s*[^>]*\\.(?:png|jpg|bmp|gif)[^>]*>";
-                        Regex regex = new Regex(pattern);
-                        Match match = regex.Match(pattern);
                         Regex r = new Regex(pattern, RegexOptions.IgnoreCase);
                         foreach (Match ss in r.Matches(input))
                         {
@@ -572,16 +567,13 @@ namespace Loader
                         if (!string.IsNullOrWhiteSpace(p.photo_url_1280)) { postUrl = p.photo_url_1280; }
                         if (!string.IsNullOrWhiteSpace(postUrl))
                         {
-                            if (!string.IsNullOrWhiteSpace(postUrl))
+                            string md5Key = Md5Helper.MD5(postUrl);
+                            if (!resultList.ContainsKey(md5Key))
                             {
-                                string md5Key = Md5Helper.MD5(postUrl);
-                                if (!resultList.ContainsKey(md5Key))
-                                {
-                                    DownLoadFileInfo d = new DownLoadFileInfo();
-                                    d.url = postUrl;
-                                    d.fileType = postUrl.Substring(postUrl.LastIndexOf('.'));
-                                    resultList[md5Key] = d;
-                                }
+                                DownLoadFileInfo d = new DownLoadFileInfo();
+                                d.url = postUrl;
+                                d.fileType = postUrl.Substring(postUrl.LastIndexOf('.'));
+                                resultList[md5Key] = d;
                             }
                         }
                     }

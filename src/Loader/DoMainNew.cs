@@ -168,7 +168,7 @@ namespace Loader
                 }
                 else if (iMaxPage != 0)
                 {
-                    dbPercent = (iCurPage * 1.0) / (iMaxPage * 1.0) * 1;
+                    dbPercent = (iCurPage * 1.0) / (iMaxPage * 1.0);
                 }
 
                 dbPercent = (iSaved * 1.0 + iFail * 1.0) / (iHasToTotal * 1.0);
@@ -347,7 +347,7 @@ namespace Loader
                             break;
                         }
                         continue;
-                    };
+                    }
 
                     bool _isAgainDownFile;
                     lock (this.oDicTempFailImage)
@@ -507,7 +507,6 @@ namespace Loader
 
             Tumblr tumblr = null;
 
-            string strFilePath_Url = string.Empty;
             if (ConnToService.Send_Message(url, paras, out strResult, out strResultStatus))
             {
                 // A reply that holds no feed, such as an error page, counts as no answer.
@@ -558,8 +557,6 @@ namespace Loader
                     {
                         string inputStr = post.regular_body;
                         string imagesReg = @"<img\b[^>]*src\s*=\s*[^>]*\.(?:png|jpg|bmp|gif)[^>]*>";
-                        Regex regex = new Regex(imagesReg);
-                        Match matcher = regex.Match(imagesReg);
                         Regex r = new Regex(imagesReg, RegexOptions.IgnoreCase);
                         var matchResults = r.Matches(inputStr);
                         foreach (Match match in matchResults)
@@ -616,7 +613,7 @@ namespace Loader
                         if (!string.IsNullOrWhiteSpace(photo.photo_url_500)) uri = photo.photo_url_500;
                         if (!string.IsNullOrWhiteSpace(photo.photo_url_1280)) uri = photo.photo_url_1280;
 
-                        if (!string.IsNullOrWhiteSpace(uri) && !string.IsNullOrWhiteSpace(uri))
+                        if (!string.IsNullOrWhiteSpace(uri))
                         {
                             string strkey = Md5Helper.MD5(uri);
                             if (!dicTmp.ContainsKey(strkey))

@@ -21,7 +21,7 @@ namespace TumblrDownLoadImage
                 // Pads 0x0A to "0a"; 16 bytes give 32 hex characters.
                 strRet= strRet + t[i].ToString("x").PadLeft(2,'0'); 
             } 
-            return strRet.ToUpper();; 
+            return strRet.ToUpper(); 
         }
 
     }
