@@ -233,12 +233,11 @@ namespace Loader
                     {
                         int i = result.IndexOf('{');
                         int length = result.LastIndexOf('}') - i + 1;
-                        string s1 = result.Substring(i, length);
                         // Hyphens in the feed's key names are turned into underscores so they match
                         // the member names of Tumblr.
-                        string s2 = s1.Replace("photo-url-", "photo_url_");
-                        string s3 = s2.Replace("posts-", "posts_");
-                        tumblr = JsonConvertHelp.Deserialize<Tumblr>(s3);
+                        tumblr = JsonConvertHelp.Deserialize<Tumblr>(result.Substring(i, length)
+                            .Replace("photo-url-", "photo_url_")
+                            .Replace("posts-", "posts_"));
                     }
                     catch { }
                 }
@@ -465,17 +464,16 @@ namespace Loader
                 {
                     int i = result.IndexOf('{');
                     int length = result.LastIndexOf('}') - i + 1;
-                    string s1 = result.Substring(i, length);
-                    string s2 = s1.Replace("photo-url-", "photo_url_");
-                    string s3 = s2.Replace("posts-", "posts_");
                     // The order of these replacements matters. If "video-" were replaced before
                     // "video-player-", the key would become "video_player-", which no longer matches
                     // the later replacement.
-                    string s4 = s3.Replace("video-player-", "video_player_"); //video_player_
-                    string s5 = s4.Replace("video-", "video_");
-                    string s6 = s5.Replace("regular-", "regular_");
                     //Json解析
-                    tumblr = JsonConvertHelp.Deserialize<Tumblr>(s6);
+                    tumblr = JsonConvertHelp.Deserialize<Tumblr>(result.Substring(i, length)
+                        .Replace("photo-url-", "photo_url_")
+                        .Replace("posts-", "posts_")
+                        .Replace("video-player-", "video_player_")
+                        .Replace("video-", "video_")
+                        .Replace("regular-", "regular_"));
                 }
                 catch { }
             }

@@ -249,10 +249,9 @@ namespace Loader
                     {
                         int iStart = strResult.IndexOf('{');
                         int stop = strResult.LastIndexOf('}') - iStart + 1;
-                        string strJvalue = strResult.Substring(iStart, stop);
-                        string result = strJvalue.Replace("photo-url-", "photo_url_");
-                        string resultPost = result.Replace("posts-", "posts_");
-                        tumblr = JsonConvertHelp.Deserialize<Tumblr>(resultPost);
+                        tumblr = JsonConvertHelp.Deserialize<Tumblr>(strResult.Substring(iStart, stop)
+                            .Replace("photo-url-", "photo_url_")
+                            .Replace("posts-", "posts_"));
                     }
                     catch
                     {
@@ -514,13 +513,12 @@ namespace Loader
                 {
                     int iStart = strResult.IndexOf('{');
                     int stop = strResult.LastIndexOf('}') - iStart + 1;
-                    string strJvalue = strResult.Substring(iStart, stop);
-                    string result1 = strJvalue.Replace("photo-url-", "photo_url_");
-                    string result2 = result1.Replace("posts-", "posts_");
-                    string result3 = result2.Replace("video-player-", "video_player_");
-                    string result4 = result3.Replace("video-", "video_");
-                    string result5 = result4.Replace("regular-", "regular_");
-                    tumblr = JsonConvertHelp.Deserialize<Tumblr>(result5);
+                    tumblr = JsonConvertHelp.Deserialize<Tumblr>(strResult.Substring(iStart, stop)
+                        .Replace("photo-url-", "photo_url_")
+                        .Replace("posts-", "posts_")
+                        .Replace("video-player-", "video_player_")
+                        .Replace("video-", "video_")
+                        .Replace("regular-", "regular_"));
                 }
                 catch
                 {
