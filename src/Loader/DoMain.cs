@@ -61,18 +61,18 @@ namespace Loader
             while (true)
             {
                 Thread.Sleep(1000);
-                var isRunningThreadGw = false;
-                var isRunningThreadIw = false;
+                var isRunningGetFileUrl = false;
+                var isRunningDownLoadFile = false;
                 var ThreadCount = 0;
                 if (threadGetImageUrl.ThreadState != ThreadState.Stopped)
                 {
-                    ThreadCount++; isRunningThreadGw = true;
+                    ThreadCount++; isRunningGetFileUrl = true;
                 }
                 for (int i = 0; i < listThreadDownLoadImage.Count; i++)
                 {
                     if (listThreadDownLoadImage[i].ThreadState != ThreadState.Stopped)
                     {
-                        ThreadCount++; isRunningThreadIw = true;
+                        ThreadCount++; isRunningDownLoadFile = true;
                     }
                 }
                 int DicSavedCount = 0;
@@ -87,28 +87,28 @@ namespace Loader
                 #endregion
 
                 var handleSum = DicSavedCount + DicFailCount;
-                var totalFile = string.Empty;
+                var statusMark = string.Empty;
                 // The status mark compares handled (saved + failed) with collected. ○ means they
                 // are equal, ▲ means more handled than collected, and ▼ means work is still
                 // pending.
-                if (handleSum == DicTotalCount) { totalFile = "○"; }
-                else if (handleSum > DicTotalCount) { totalFile = "▲"; }
-                else { totalFile = "▼"; }
+                if (handleSum == DicTotalCount) { statusMark = "○"; }
+                else if (handleSum > DicTotalCount) { statusMark = "▲"; }
+                else { statusMark = "▼"; }
                 #region 进度
 
-                var processSum = 0.0;
+                var progress = 0.0;
                 // iCurPage set to int.MaxValue is the shared "finished" marker, so it counts as
                 // 100%. Once fewer than 50 posts remain past the current start index, progress
                 // also shows 100%. Example: iCurPage 51 and iMaxPage 400 give 51/400 = 12.75%.
-                if (iCurPage == int.MaxValue) { processSum = 1.0; }
-                else if ((iCurPage + 50) >= iMaxPage) { processSum = 1.0; }
+                if (iCurPage == int.MaxValue) { progress = 1.0; }
+                else if ((iCurPage + 50) >= iMaxPage) { progress = 1.0; }
                 else
                 {
                     // iMaxPage stays 0 when the post count could not be read. This guard keeps
                     // progress at 0 instead of dividing by zero.
                     if (iMaxPage != 0)
                     {
-                        processSum = (iCurPage * 1.0) / (iMaxPage * 1.0);
+                        progress = (iCurPage * 1.0) / (iMaxPage * 1.0);
                     }
                 }
 
@@ -116,7 +116,7 @@ namespace Loader
                 // The run ends only when the URL thread and every download thread have stopped,
                 // the finished marker is set, and saved plus failed has caught up with every
                 // collected URL.
-                if (!isRunningThreadGw && !isRunningThreadIw && iCurPage == int.MaxValue && DicTotalCount <= handleSum)
+                if (!isRunningGetFileUrl && !isRunningDownLoadFile && iCurPage == int.MaxValue && DicTotalCount <= handleSum)
                 {
                     if (dicFailImage.Count > 0)
                     {
@@ -132,7 +132,7 @@ namespace Loader
                     break;
                 }
                 // The thread total shown is the download threads plus the single URL thread.
-                Console.WriteLine("[{0}][{1}]■[{2}/{3}]■[({4}+{5}={6})/{7}][{8}]Handle:[{9}]■[{10:p}]", BlogName, DateTime.Now.ToLongTimeString(), ThreadCount, iImgLoader + iUrlLoader, DicSavedCount, DicFailCount, handleSum, DicTotalCount, totalFile, DicHandleCount, processSum);
+                Console.WriteLine("[{0}][{1}]■[{2}/{3}]■[({4}+{5}={6})/{7}][{8}]Handle:[{9}]■[{10:p}]", BlogName, DateTime.Now.ToLongTimeString(), ThreadCount, iImgLoader + iUrlLoader, DicSavedCount, DicFailCount, handleSum, DicTotalCount, statusMark, DicHandleCount, progress);
             }
             #endregion
 
@@ -216,8 +216,8 @@ namespace Loader
         private void ThreadGetMaxCoun(object ParObject)
         {
             string url = string.Format(this.tempUrl, ParObject.ToString(), 1, 1);
-            int sSysCount = 10;
-            int sysCount = 0;
+            int maxTries = 10;
+            int tries = 0;
             while (true)
             {
                 NameValueCollection dataPairs = new NameValueCollection();
@@ -251,7 +251,7 @@ namespace Loader
                 }
                 else
                 {
-                    if (sysCount >= sSysCount)
+                    if (tries >= maxTries)
                     {
                         iCurPage = int.MaxValue;
                         Console.WriteLine("当前博客不能访问");
@@ -260,7 +260,7 @@ namespace Loader
                     }
                     else
                     {
-                        Thread.Sleep(100); sysCount++;
+                        Thread.Sleep(100); tries++;
                     }
                 }
             }
@@ -271,13 +271,13 @@ namespace Loader
             try
             {
                 if (iCurPage == int.MaxValue) { return; }
-                string url2 = "http://stats.example/Home/Index/Statistics";
-                NameValueCollection dataPairs2 = new NameValueCollection();
-                dataPairs2.Add("_BlogName", ParObject.ToString());
-                dataPairs2.Add("_MaxPage", iMaxPage.ToString());
-                String result2 = string.Empty;
-                String strerr2 = string.Empty;
-                DownLoader.ConnToService.Send_Message(url2, dataPairs2, out result2, out strerr2);
+                string statisticsUrl = "http://stats.example/Home/Index/Statistics";
+                NameValueCollection dataPairs = new NameValueCollection();
+                dataPairs.Add("_BlogName", ParObject.ToString());
+                dataPairs.Add("_MaxPage", iMaxPage.ToString());
+                String result = string.Empty;
+                String strerr = string.Empty;
+                DownLoader.ConnToService.Send_Message(statisticsUrl, dataPairs, out result, out strerr);
             }
             catch
             {
@@ -326,17 +326,16 @@ namespace Loader
                     {
                         // True once this id has failed at least once before. The flag is passed to
                         // GetFileByURL on every retry.
-                        bool isTrueImage;
-                        lock (oDicTempFailImage) { isTrueImage = dicTempFailImage.ContainsKey(id); }
+                        bool isAgainDownFile;
+                        lock (oDicTempFailImage) { isAgainDownFile = dicTempFailImage.ContainsKey(id); }
                         //匹配文件
                         string fileType = downLoadFileInfo.fileType;
                         //文件存放路径
                         String path = Path.Combine(Application.StartupPath, Str_FileCatchPath);
-                        String p = Path.Combine(Application.StartupPath, Str_CatchPath);
-                        String p2 = p;
-                        p = Path.Combine(path, ParObject.ToString());
+                        String tempPath = Path.Combine(Application.StartupPath, Str_CatchPath);
+                        String blogPath = Path.Combine(path, ParObject.ToString());
                         //如果不存在文件夹则创建
-                        DirectoryInfo directory = new DirectoryInfo(p);
+                        DirectoryInfo directory = new DirectoryInfo(blogPath);
                         if (!Directory.Exists(directory.FullName)) { directory.Create(); }
                         #region
 
@@ -365,7 +364,7 @@ namespace Loader
                             else { continue; }
                         }
 
-                        if (DownLoader.ConnToService.GetFileByURL(downLoadFileInfo.url, p, p2, fileType, isTrueImage))
+                        if (DownLoader.ConnToService.GetFileByURL(downLoadFileInfo.url, blogPath, tempPath, fileType, isAgainDownFile))
                         {
                             lock (oDicSavedImage)
                             {
@@ -511,23 +510,23 @@ namespace Loader
                         // ignoring case.
                         string pattern = "<img\\b[^>]*src\\s*=\\s*[^>]*\\.(?:png|jpg|bmp|gif)[^>]*>";
                         Regex r = new Regex(pattern, RegexOptions.IgnoreCase);
-                        foreach (Match ss in r.Matches(input))
+                        foreach (Match imgMatch in r.Matches(input))
                         {
-                            for (int i = 0; i < ss.Groups.Count; i++)
+                            for (int i = 0; i < imgMatch.Groups.Count; i++)
                             {
-                                string s = ss.Groups[i].Value;
+                                string imgTag = imgMatch.Groups[i].Value;
                                 // The src attribute is first written as src="...", whatever its
                                 // case, spacing or quotes, so that every form can be cut with the
                                 // same rule. The +5 skips past the text src=" to reach the address.
-                                string s2 = Regex.Replace(s.Replace("'", "\""), "src\\s*=\\s*\"?([^\"\\s>]+)\"?", "src=\"$1\"", RegexOptions.IgnoreCase);
-                                string s3 = s2.Substring(s2.IndexOf("src=") + 5);
-                                string s4 = s3.Substring(0, s3.IndexOf("\""));
-                                string md5Key = Md5Helper.MD5(s4);
-                                if (!resultList.ContainsKey(s4))
+                                string srcQuoted = Regex.Replace(imgTag.Replace("'", "\""), "src\\s*=\\s*\"?([^\"\\s>]+)\"?", "src=\"$1\"", RegexOptions.IgnoreCase);
+                                string fromSrc = srcQuoted.Substring(srcQuoted.IndexOf("src=") + 5);
+                                string imgUrl = fromSrc.Substring(0, fromSrc.IndexOf("\""));
+                                string md5Key = Md5Helper.MD5(imgUrl);
+                                if (!resultList.ContainsKey(imgUrl))
                                 {
                                     DownLoadFileInfo d = new DownLoadFileInfo();
-                                    d.url = s4;
-                                    d.fileType = s4.Substring(s4.LastIndexOf('.'));
+                                    d.url = imgUrl;
+                                    d.fileType = imgUrl.Substring(imgUrl.LastIndexOf('.'));
                                     resultList[md5Key] = d;
                                 }
                             }
@@ -536,16 +535,16 @@ namespace Loader
                     /*video_player*/
                     if (!string.IsNullOrWhiteSpace(item.video_player) && (item.video_player).ToUpper() != "FALSE")
                     {
-                        string s6 = item.video_player.Replace("'", "\"");
-                        string s7 = s6.Substring(item.video_player.IndexOf("src=") + 5);
-                        string s8 = s7.Substring(0, s7.IndexOf("\""));
-                        if (!string.IsNullOrWhiteSpace(s8))
+                        string player = item.video_player.Replace("'", "\"");
+                        string fromSrc = player.Substring(item.video_player.IndexOf("src=") + 5);
+                        string videoUrl = fromSrc.Substring(0, fromSrc.IndexOf("\""));
+                        if (!string.IsNullOrWhiteSpace(videoUrl))
                         {
-                            string md5Key = Md5Helper.MD5(s8);
+                            string md5Key = Md5Helper.MD5(videoUrl);
                             if (!resultList.ContainsKey(md5Key))
                             {
                                 DownLoadFileInfo d = new DownLoadFileInfo();
-                                d.url = s8;
+                                d.url = videoUrl;
                                 // Player sources are always stored as ".mp4". That type is what
                                 // triggers the video slot limit in DownLoadFile.
                                 d.fileType = ".mp4";

@@ -562,19 +562,19 @@ namespace Loader
                             var matchResultCount = match.Groups.Count;
                             for (var _index = 0; _index < matchResultCount; _index++)
                             {
-                                string strtmp1 = match.Groups[_index].Value;
+                                string imgTag = match.Groups[_index].Value;
                                 // The src attribute is first written as src="...", whatever its case, spacing or quotes.
-                                string strtmp2 = Regex.Replace(strtmp1.Replace("'", "\""), "src\\s*=\\s*\"?([^\"\\s>]+)\"?", "src=\"$1\"", RegexOptions.IgnoreCase);
-                                string strtmp3 = strtmp2.Substring(strtmp2.IndexOf("src=") + 5);
-                                string strtmp4 = strtmp3.Substring(0, strtmp3.IndexOf("\""));
+                                string srcQuoted = Regex.Replace(imgTag.Replace("'", "\""), "src\\s*=\\s*\"?([^\"\\s>]+)\"?", "src=\"$1\"", RegexOptions.IgnoreCase);
+                                string fromSrc = srcQuoted.Substring(srcQuoted.IndexOf("src=") + 5);
+                                string imgUrl = fromSrc.Substring(0, fromSrc.IndexOf("\""));
 
-                                string strkey = Md5Helper.MD5(strtmp4);
+                                string strkey = Md5Helper.MD5(imgUrl);
 
-                                if (!dicTmp.ContainsKey(strtmp4))
+                                if (!dicTmp.ContainsKey(imgUrl))
                                 {
                                     DownLoadFileInfo downLoadFileInfo = new DownLoadFileInfo();
-                                    downLoadFileInfo.url = strtmp4;
-                                    downLoadFileInfo.fileType = strtmp4.Substring(strtmp4.LastIndexOf('.'));
+                                    downLoadFileInfo.url = imgUrl;
+                                    downLoadFileInfo.fileType = imgUrl.Substring(imgUrl.LastIndexOf('.'));
                                     dicTmp[strkey] = downLoadFileInfo;
                                 }
                             }
@@ -584,16 +584,16 @@ namespace Loader
 
                     if (!string.IsNullOrWhiteSpace(post.video_player) && post.video_player.ToUpper() != "FALSE")
                     {
-                        string tmp0 = post.video_player.Replace("'", "\"");
-                        string tmp1 = tmp0.Substring(post.video_player.IndexOf("src=") + 5);
-                        String strTmp = tmp1.Substring(0, tmp1.IndexOf("\""));
-                        if (!string.IsNullOrWhiteSpace(strTmp))
+                        string player = post.video_player.Replace("'", "\"");
+                        string fromSrc = player.Substring(post.video_player.IndexOf("src=") + 5);
+                        String videoUrl = fromSrc.Substring(0, fromSrc.IndexOf("\""));
+                        if (!string.IsNullOrWhiteSpace(videoUrl))
                         {
-                            string strkey = Md5Helper.MD5(strTmp);
+                            string strkey = Md5Helper.MD5(videoUrl);
                             if (!dicTmp.ContainsKey(strkey))
                             {
                                 DownLoadFileInfo downLoadFileInfo = new DownLoadFileInfo();
-                                downLoadFileInfo.url = strTmp;
+                                downLoadFileInfo.url = videoUrl;
                                 downLoadFileInfo.fileType = ".mp4";
                                 dicTmp[strkey] = downLoadFileInfo;
                             }
